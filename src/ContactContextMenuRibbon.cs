@@ -5,7 +5,6 @@ using CRMPluginUtils;
 using Microsoft.Office.Core;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Outlook;
-using Microsoft.Office.Tools.Ribbon;
 using System.ServiceModel;
 using MicrosoftOutlookServiceProvider;
 using DalvaLia.Properties;
@@ -275,8 +274,14 @@ namespace DalvaLia
 
         public void OnCallButtonClick(IRibbonControl control)
         {
-            string number = getTelephoneNumber(control);
+            RequestOutboundCall(getTelephoneNumber(control));
+        }
 
+        /// <summary>
+        /// Sends the number to the phone. The command-bar entries call this too.
+        /// </summary>
+        internal void RequestOutboundCall(string number)
+        {
             // An empty number does nothing and shows no message.
             if (!string.IsNullOrEmpty(number))
             {

@@ -57,6 +57,37 @@ namespace DalvaLia
         private System.Collections.ArrayList activeActionsMenuItemList;        
         private System.Collections.ArrayList activeRightClickMenuItemList;
 
+        public OutlookExplorer(Microsoft.Office.Interop.Outlook.Explorer explorer)
+        {
+            this.explorer = explorer;
+            this._explorer = explorer;
+            this.explorerCommandBars = explorer.CommandBars;
+            this.activeActionsMenuItemList = new ArrayList();
+            this.activeRightClickMenuItemList = new ArrayList();
+            this.explorer.SelectionChange += explorer_SelectionChange;
+            this.explorer.Close += explorer_Close;
+            this.explorerCommandBars.OnUpdate += commandBars_OnUpdate;
+        }
+
+        /// <summary>
+        /// Stops listening, releases the menus' COM objects and tells the owner, which drops this
+        /// wrapper.
+        /// </summary>
+        private void explorer_Close()
+        {
+            this.isClosed = true;
+            this.explorer.SelectionChange -= explorer_SelectionChange;
+            this.explorer.Close -= explorer_Close;
+            this.explorerCommandBars.OnUpdate -= commandBars_OnUpdate;
+            this.clearList(this.activeActionsMenuItemList);
+            this.clearList(this.activeRightClickMenuItemList);
+
+            if (this.Close != null)
+            {
+                this.Close(this, EventArgs.Empty);
+            }
+        }
+
         /// <summary>
         /// Releases each COM wrapper until its count reaches zero, which makes it unusable for
         /// every other holder in this AppDomain. Release errors are swallowed so one entry cannot
