@@ -10,7 +10,6 @@ namespace Microsoft.Office.Core
     [Flags]
     public enum MsoBarProtection
     {
-        msoBarNoProtection = 0,
         msoBarNoCustomize = 1
     }
 
