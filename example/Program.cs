@@ -37,9 +37,9 @@ static class Program
         }
 
         explorer.CommandBars.Update();
-        CommandBarPopup popup = explorer.CommandBars["Context Menu"].Controls.OfType<CommandBarPopup>().FirstOrDefault(control => control.Tag == "BRIVOLIA");
+        CommandBarPopup popup = explorer.CommandBars["Context Menu"].Controls.OfType<CommandBarPopup>().Single(control => control.Tag == "BRIVOLIA");
         Console.WriteLine("BRIVOLIA popup in the context menu:");
-        foreach (CommandBarControl entry in popup == null ? new CommandBarControls() : popup.CommandBar.Controls)
+        foreach (CommandBarControl entry in popup.CommandBar.Controls)
         {
             Console.WriteLine("  " + entry.Caption);
         }

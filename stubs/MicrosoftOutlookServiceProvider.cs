@@ -40,13 +40,14 @@ namespace MicrosoftOutlookServiceProvider
             foreach (string line in File.ReadLines(path))
             {
                 string text = line.Trim();
+                string[] pair = text.Split(new[] { '=' }, 2);
                 if (text.StartsWith("[") && text.EndsWith("]"))
                 {
                     currentSection = text.Substring(1, text.Length - 2).Trim();
                 }
-                else if (currentSection == section && text.Contains("=") && text.Substring(0, text.IndexOf('=')).Trim() == key)
+                else if (currentSection == section && pair.Length == 2 && pair[0].Trim() == key)
                 {
-                    return text.Substring(text.IndexOf('=') + 1).Trim();
+                    return pair[1].Trim();
                 }
             }
             return defaultValue;
