@@ -22,7 +22,8 @@ namespace DalvaLia
         private IRibbonUI ribbon;
         private string customUI;
         /// <summary>
-        /// Built once in the constructor and shared. Every click creates its own channel from it.
+        /// Built once in the constructor and shared. Every click creates its own channel from it
+        /// and closes it after the call.
         /// </summary>
         private ChannelFactory<IOutboundCallRequestServiceProvider> channelFactory;
 
@@ -290,7 +291,17 @@ namespace DalvaLia
                     LogHelper.Log(Environment.SpecialFolder.ApplicationData, "MicrosoftOutlookAddin.log", string.Format("Sending outbound call request to number: {0}", number));
 
                     var channel = channelFactory.CreateChannel();
-                    channel.NotifyOutboundCallRequest(number);
+                    try
+                    {
+                        channel.NotifyOutboundCallRequest(number);
+                        ((IClientChannel)channel).Close();
+                    }
+                    catch
+                    {
+                        // A channel that failed is aborted, not closed, and the error goes on.
+                        ((IClientChannel)channel).Abort();
+                        throw;
+                    }
                 }
                 catch (FaultException)
                 {
