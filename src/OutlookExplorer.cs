@@ -267,6 +267,11 @@ namespace DalvaLia
                                 }
                             }                            
                         }                        
+
+                        if (selection != null)
+                        {
+                            Marshal.ReleaseComObject(selection);
+                        }
                     }
                 }
             }
