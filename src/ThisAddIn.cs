@@ -15,6 +15,11 @@ namespace DalvaLia
     {
         private List<OutlookExplorer> explorers = new List<OutlookExplorer>();
         private ContactContextMenuRibbon ribbon;
+        /// <summary>
+        /// Held for the add-in's life: the NewExplorer subscription lasts only as long as this
+        /// wrapper is referenced.
+        /// </summary>
+        private Explorers applicationExplorers;
 
         /// <summary>
         /// Set by ContactContextMenuRibbon.Ribbon_Load. Invalidations that arrive before it is set
@@ -30,11 +35,12 @@ namespace DalvaLia
 
         private void ThisAddIn_Startup(object sender, System.EventArgs e)
         {
-            foreach (Explorer explorer in this.Application.Explorers)
+            this.applicationExplorers = this.Application.Explorers;
+            foreach (Explorer explorer in this.applicationExplorers)
             {
                 addExplorer(explorer);
             }
-            this.Application.Explorers.NewExplorer += addExplorer;
+            this.applicationExplorers.NewExplorer += addExplorer;
         }
 
         private void addExplorer(Explorer explorer)
