@@ -107,7 +107,7 @@ namespace DalvaLia
                     }
 
                     // Add the main BRIVOLIA menu
-                    CommandBarPopup main3CXControl = menu.Controls.Add(MsoControlType.msoControlPopup, System.Type.Missing, "BRIVOLIA", (int)(callContactControl.Index + 1), true) as CommandBarPopup;
+                    CommandBarPopup main3CXControl = menu.Controls.Add(MsoControlType.msoControlPopup, System.Type.Missing, "BRIVOLIA", callContactControl.Index + 1, true) as CommandBarPopup;
                     // The popup sits at anchor Index + 1, so an anchor at index 3 puts it at 4,
                     // right below the call entry. It is added as temporary, so it is not saved
                     // with user customizations.
